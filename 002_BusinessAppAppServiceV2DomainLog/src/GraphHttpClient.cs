@@ -1,0 +1,107 @@
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Objects;
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services;
+using Newtonsoft.Json;
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
+{
+ public class GraphHttpClient : IDisposable
+ {
+  private HttpClient _httpClient;
+
+  public string GraphApiUrl(GraphVersion graphVersion)
+  {
+   switch (graphVersion)
+   {
+    case GraphVersion.Beta:
+     return "https://graph.microsoft.com/beta";
+    case GraphVersion.V1_0:
+     return "https://graph.microsoft.com/v1.0";
+    default:
+     throw new NotImplementedException(string.Format("Unknown graph version '{0}'", graphVersion));
+   }
+  }
+
+  public GraphHttpClient(HttpClient httpClient)
+  {
+   _httpClient = httpClient;
+  }
+
+  public async Task<GraphHttpClientResponse<T>> GetAsync<T>(GraphVersion graphVersion, string requestUri)
+  {
+   var response = await _httpClient.GetAsync(GraphApiUrl(graphVersion) + requestUri);
+   return await ParseResponseAsync<T>(response);
+  }
+
+  public async Task<GraphHttpClientResponse> PostAsync(GraphVersion graphVersion, string requestUri, HttpContent content)
+  {
+   var response = await _httpClient.PostAsync(GraphApiUrl(graphVersion) + requestUri, content);
+   return await ParseResponseAsync(response);
+  }
+
+  public async Task<GraphHttpClientResponse<T>> PostAsync<T>(GraphVersion graphVersion, string requestUri, HttpContent content)
+  {
+   var response = await _httpClient.PostAsync(GraphApiUrl(graphVersion) + requestUri, content);
+   return await ParseResponseAsync<T>(response);
+  }
+
+  public async Task<GraphHttpClientResponse> PostAsJsonAsync<T>(GraphVersion graphVersion, string requestUri, T content)
+  {
+   var response = await _httpClient.PostAsJsonAsync<T>(GraphApiUrl(graphVersion) + requestUri, content);
+   return await ParseResponseAsync(response);
+  }
+
+  public async Task<GraphHttpClientResponse> PutAsync(GraphVersion graphVersion, string requestUri, HttpContent content)
+  {
+   var response = await _httpClient.PutAsync(GraphApiUrl(graphVersion) + requestUri, content);
+   return await ParseResponseAsync(response);
+  }
+
+  public async Task<GraphHttpClientResponse<T>> PutAsync<T>(GraphVersion graphVersion, string requestUri, HttpContent content)
+  {
+   var response = await _httpClient.PutAsync(GraphApiUrl(graphVersion) + requestUri, content);
+   return await ParseResponseAsync<T>(response);
+  }
+
+  public async Task<GraphHttpClientResponse> DeleteAsync(GraphVersion graphVersion, string requestUri)
+  {
+   var response = await _httpClient.DeleteAsync(GraphApiUrl(graphVersion) + requestUri);
+   return await ParseResponseAsync(response);
+  }
+
+  private static async Task<GraphHttpClientResponse> ParseResponseAsync(HttpResponseMessage response)
+  {
+   if (!response.IsSuccessStatusCode)
+   {
+    var errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
+    return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, errorObject.error.message);
+   }
+
+   if (response.Headers.Location != null)
+   {
+    return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, "", response.Headers.Location.ToString());
+   }
+
+   return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode);
+  }
+
+  private static async Task<GraphHttpClientResponse<T>> ParseResponseAsync<T>(HttpResponseMessage response)
+  {
+   if (!response.IsSuccessStatusCode)
+   {
+    var errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
+    return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, errorObject.error.message);
+   }
+
+   var content = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+   return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, content);
+  }
+
+  public void Dispose()
+  {
+   this._httpClient.Dispose();
+  }
+ }
+}
