@@ -127,7 +127,7 @@ namespace Analytics.BLL.TimerJobs
             _logger.Info($"Importing AI data from query: {sQuery} to table: {sTableName}");
 
             // Google search for: method: apps/query (Azure REST API Reference)
-            string url = $"https://management.azure.com/subscriptions/{sSubscriptionID}/resourcegroups/{sResourceGroup}/providers/microsoft.insights/components/{sAIInstanceName}/api/query?api-version=2014-12-01-preview&query={HttpUtility.UrlEncode(sQuery)}";
+            string url = $"{_appSettingsManager.GetAppSetting("AzureManagementUrl") ?? "https://management.azure.com"}/subscriptions/{sSubscriptionID}/resourcegroups/{sResourceGroup}/providers/microsoft.insights/components/{sAIInstanceName}/api/query?api-version=2014-12-01-preview&query={HttpUtility.UrlEncode(sQuery)}";
 
             _logger.Info("Authenticating");
             authContext = new AuthenticationContext(authority);
@@ -271,7 +271,7 @@ namespace Analytics.BLL.TimerJobs
                 // Call the REST method to try to get the access token.
                 using (HttpClient httpClient = new HttpClient())
                 {
-                    string tenantSpecificURL = string.Format("https://login.microsoftonline.com/{0}/oauth2/token?api-version=1.0", tenant);
+                    string tenantSpecificURL = string.Format("{0}/{1}/oauth2/token?api-version=1.0", _appSettingsManager.GetAppSetting("AzureAdLoginUrl") ?? "https://login.microsoftonline.com", tenant);
                     httpClient.BaseAddress = new Uri(tenantSpecificURL);
                     httpClient.DefaultRequestHeaders.Accept.Clear();
                     httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
