@@ -10,23 +10,25 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
  public class GraphHttpClient : IDisposable
  {
   private HttpClient _httpClient;
+  private string _graphApiBaseUrl;
 
   public string GraphApiUrl(GraphVersion graphVersion)
   {
    switch (graphVersion)
    {
     case GraphVersion.Beta:
-     return "https://graph.microsoft.com/beta";
+     return _graphApiBaseUrl + "/beta";
     case GraphVersion.V1_0:
-     return "https://graph.microsoft.com/v1.0";
+     return _graphApiBaseUrl + "/v1.0";
     default:
      throw new NotImplementedException(string.Format("Unknown graph version '{0}'", graphVersion));
    }
   }
 
-  public GraphHttpClient(HttpClient httpClient)
+  public GraphHttpClient(HttpClient httpClient, string graphApiBaseUrl = null)
   {
    _httpClient = httpClient;
+   _graphApiBaseUrl = graphApiBaseUrl ?? "https://graph.microsoft.com";
   }
 
   public async Task<GraphHttpClientResponse<T>> GetAsync<T>(GraphVersion graphVersion, string requestUri)

@@ -18,6 +18,8 @@ namespace Microsoft365
         private readonly HttpListener _listener = new HttpListener();
         private readonly JObject _tenant;
         private readonly HashSet<string> _tokens = new HashSet<string>();
+        private readonly List<JObject> _groups = new List<JObject>();
+        private readonly Dictionary<string, List<JToken>> _links = new Dictionary<string, List<JToken>>();
 
         public static void Main(string[] args)
         {
@@ -109,8 +111,92 @@ namespace Microsoft365
                 body = new JObject { ["Tables"] = new JArray(new JObject { ["TableName"] = "Table_0", ["Columns"] = table["Columns"], ["Rows"] = table["Rows"] }) };
                 return 200;
             }
+            if (path[0] == "v1.0" && path.Length > 1)
+                return Graph(method, path.Skip(1).ToArray(), request, requestBody, out body);
             body = Error("BadRequest", $"Unsupported request {method} /{string.Join("/", path)}.");
             return 400;
+        }
+
+        // Microsoft Graph: users, groups, and their owners and members
+        private int Graph(string method, string[] path, HttpListenerRequest request, string requestBody, out JToken body)
+        {
+            body = null;
+            if (path[0] == "users" && path.Length == 2 && method == "GET")
+                return Found(FindUser(path[1]), path[1], out body);
+            if (path[0] == "groups" && path.Length == 1 && method == "GET")
+            {
+                string filter = request.QueryString["$filter"];
+                body = new JObject { ["value"] = new JArray(_groups.Where(g => filter == null || filter == $"mailNickname eq '{((string)g["mailNickname"]).Replace("'", "''")}'")) };
+                return 200;
+            }
+            if (path[0] == "groups" && path.Length == 1 && method == "POST")
+            {
+                var created = JObject.Parse(requestBody);
+                if (_groups.Any(g => (string)g["mailNickname"] == (string)created["mailNickname"]))
+                {
+                    body = Error("Request_BadRequest", "Another object with the same value for property mailNickname already exists.");
+                    return 400;
+                }
+                created["id"] = Guid.NewGuid().ToString();
+                _groups.Add(created);
+                _links[created["id"] + "/owners"] = new List<JToken>();
+                _links[created["id"] + "/members"] = new List<JToken>();
+                body = created;
+                return 201;
+            }
+            var group = path[0] == "groups" ? _groups.FirstOrDefault(g => (string)g["id"] == path[1]) : null;
+            if (group == null)
+                return Found(null, path[1], out body);
+            if (path.Length == 2 && method == "GET")
+                return Found(group, path[1], out body);
+            if (path.Length == 2 && method == "DELETE")
+            {
+                _groups.Remove(group);
+                return 204;
+            }
+            if (!_links.TryGetValue(path[1] + "/" + path[2], out List<JToken> links))
+                return Found(null, path[2], out body);
+            if (path.Length == 3 && method == "GET")
+            {
+                body = new JObject { ["value"] = new JArray(links) };
+                return 200;
+            }
+            if (path.Length == 4 && path[3] == "$ref" && method == "POST")
+            {
+                string userId = Regex.Match((string)JObject.Parse(requestBody)["@odata.id"] ?? "", @"/users/([^/]+)$").Groups[1].Value;
+                var user = FindUser(userId);
+                if (user == null)
+                    return Found(null, userId, out body);
+                if (links.Contains(user))
+                {
+                    body = Error("Request_BadRequest", $"One or more added object references already exist for the following modified properties: '{path[2]}'.");
+                    return 400;
+                }
+                links.Add(user);
+                return 204;
+            }
+            if (path.Length == 5 && path[4] == "$ref" && method == "DELETE")
+            {
+                var linked = links.FirstOrDefault(u => (string)u["id"] == path[3]);
+                if (linked == null)
+                    return Found(null, path[3], out body);
+                links.Remove(linked);
+                return 204;
+            }
+            body = Error("BadRequest", $"Unsupported request {method} /v1.0/{string.Join("/", path)}.");
+            return 400;
+        }
+
+        private JToken FindUser(string idOrUserPrincipalName)
+        {
+            return _tenant["users"].FirstOrDefault(u => string.Equals((string)u["id"], idOrUserPrincipalName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals((string)u["userPrincipalName"], idOrUserPrincipalName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static int Found(JToken resource, string id, out JToken body)
+        {
+            body = resource ?? Error("Request_ResourceNotFound", $"Resource '{id}' does not exist or one of its queried reference-property objects are not present.");
+            return resource == null ? 404 : 200;
         }
 
         private static JObject Error(string code, string message)
