@@ -4,8 +4,6 @@ using System.Web;
 using System.Web.Http;
 using Branding.BLL.Models;
 using Meldevia365.BLL.Attributes;
-using Meldevia365.BLL.Constants;
-using Meldevia365.BLL.Exceptions;
 using Meldevia365.BLL.Factories;
 using Meldevia365.BLL.Managers;
 using Meldevia365.BLL.Models;
