@@ -159,9 +159,9 @@ namespace SqlServer
         private static object ReadValue(BinaryReader reader)
         {
             byte type = reader.ReadByte();
-            if (type == 0xE7 || type == 0xEF)
+            if (type == 0xE7)
             {
-                // NVARCHAR / NCHAR: max length, collation, then the length and the text, or PLP chunks for NVARCHAR(MAX)
+                // NVARCHAR: max length, collation, then the length and the text, or PLP chunks for NVARCHAR(MAX)
                 int maxLength = reader.ReadUInt16();
                 reader.ReadBytes(5);
                 if (maxLength != 0xFFFF)
