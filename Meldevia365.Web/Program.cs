@@ -57,19 +57,28 @@ namespace Meldevia365.Web
                 if (!request.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name)))
                     request.Content.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
             }
-            using (var response = await server.SendAsync(request, CancellationToken.None))
+            try
             {
-                context.Response.StatusCode = (int)response.StatusCode;
-                byte[] body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync();
-                foreach (var header in response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers))
+                using (var response = await server.SendAsync(request, CancellationToken.None))
                 {
-                    if (header.Key != "Content-Length")
-                        context.Response.Headers[header.Key] = string.Join(", ", header.Value);
+                    context.Response.StatusCode = (int)response.StatusCode;
+                    byte[] body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync();
+                    foreach (var header in response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers))
+                    {
+                        if (header.Key != "Content-Length")
+                            context.Response.Headers[header.Key] = string.Join(", ", header.Value);
+                    }
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
                 }
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
             }
-            context.Response.Close();
+            catch (Exception exception)
+            {
+                // the pipeline failed or the client went away: end the connection instead of leaving it open
+                Console.WriteLine("Request " + context.Request.Url + " failed: " + exception);
+                context.Response.Abort();
+            }
         }
 
         private class ControllerActivator : IHttpControllerActivator

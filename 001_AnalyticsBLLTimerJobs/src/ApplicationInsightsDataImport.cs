@@ -56,7 +56,7 @@ namespace Analytics.BLL.TimerJobs
                 {
                     lQueries = JsonConvert.DeserializeObject<List<Query>>(_configurationManager.GetMeldeviaConfiguration(true).XPathSelectElement("/Config/Analytics/Query")?.Value);
                 }
-                catch (Exception) { }
+                catch (Exception oExp) { _logger.Error("The configured queries could not be read", oExp); }
                 string sUsername = _appSettingsManager.GetAppSetting("ApplicationInsightsUsername");
                 string sPassword = _appSettingsManager.GetAppSetting("ApplicationInsightsPassword");
                 string sConnectionString = null;
@@ -200,7 +200,7 @@ namespace Analytics.BLL.TimerJobs
             SqlCommand oCmd = new SqlCommand(sInsertStmt, oConn);
             for (int i = 0; i < lKeys.Count; i++)
             {
-                oCmd.Parameters.AddWithValue("p" + i, dRow[lKeys[i]] ?? "");
+                oCmd.Parameters.AddWithValue("p" + i, dRow[lKeys[i]] ?? DBNull.Value);
             }
             oCmd.ExecuteNonQuery();
         }

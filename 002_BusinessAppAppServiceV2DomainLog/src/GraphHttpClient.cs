@@ -77,8 +77,13 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
   {
    if (!response.IsSuccessStatusCode)
    {
-    var errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
-    return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, errorObject.error.message);
+    GraphEndpointError errorObject = null;
+    try
+    {
+     errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
+    }
+    catch (JsonException) { } // an empty body or one that is not Graph's JSON, such as a gateway's error page
+    return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, errorObject?.error?.message ?? response.ReasonPhrase);
    }
 
    if (response.Headers.Location != null)
@@ -93,8 +98,13 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
   {
    if (!response.IsSuccessStatusCode)
    {
-    var errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
-    return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, errorObject.error.message);
+    GraphEndpointError errorObject = null;
+    try
+    {
+     errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
+    }
+    catch (JsonException) { } // an empty body or one that is not Graph's JSON, such as a gateway's error page
+    return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, errorObject?.error?.message ?? response.ReasonPhrase);
    }
 
    var content = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());

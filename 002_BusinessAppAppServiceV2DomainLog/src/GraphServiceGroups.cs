@@ -221,9 +221,15 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
    var client = await _graphAuthenticatedHttpClientFactory.GetGraphAuthenticatedHttpClientWithApplicationPermissionsAsync();
 
    var response = await client.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, "/groups/" + groupId + "/owners");
+   var users = new List<O365User>();
+   while (response.Success && response.Content.NextLink != null)
+   {
+    users.AddRange(response.Content.Value);
+    response = await client.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, response.Content.NextLink.Substring(client.GraphApiUrl(GraphVersion.V1_0).Length));
+   }
    if (response.Success)
    {
-    return response.Content.Value;
+    return users.Concat(response.Content.Value);
    }
    else
    {
@@ -290,10 +296,16 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
    var client = await _graphAuthenticatedHttpClientFactory.GetGraphAuthenticatedHttpClientWithApplicationPermissionsAsync();
 
    var response = await client.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, "/groups/" + groupId + "/members");
+   var users = new List<O365User>();
+   while (response.Success && response.Content.NextLink != null)
+   {
+    users.AddRange(response.Content.Value);
+    response = await client.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, response.Content.NextLink.Substring(client.GraphApiUrl(GraphVersion.V1_0).Length));
+   }
 
    if (response.Success)
    {
-    return response.Content.Value;
+    return users.Concat(response.Content.Value);
    }
    else
    {

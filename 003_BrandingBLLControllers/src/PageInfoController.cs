@@ -35,7 +35,7 @@ namespace Branding.BLL.Controllers
         [ClientCache(Days = 30)]
         public PageInfo GetPageInfo(string pageListId, string pageId, string pageVersion, string webServerRelativeUrl, string SPHostUrl)
         {
-            string cacheKey = "pageinfo" + pageListId + pageId + pageVersion;
+            string cacheKey = "pageinfo" + pageListId + "_" + pageId + "_" + pageVersion;
             return _cacheManager.ExecuteCached(
                () =>
                {
@@ -180,6 +180,7 @@ namespace Branding.BLL.Controllers
             }
             catch (Exception)
             {
+                throw; // a page info that is half read is neither answered nor cached
             }
             return pageInfo;
         }

@@ -13,7 +13,7 @@ namespace Meldevia365.BLL.Managers
     {
         private readonly MemoryCache _cache = MemoryCache.Default;
 
-        // The value stays until its absolute expiration passes or it goes unread for its sliding expiration; a zero time caches nothing
+        // The value stays until its absolute expiration passes or it goes unread for its sliding expiration; a zero time or a null value caches nothing
         public T ExecuteCached<T>(Func<T> func, TimeSpan absoluteExpiration, TimeSpan slidingExpiration, params object[] keys)
         {
             string key = string.Join("_", keys);
@@ -23,6 +23,8 @@ namespace Meldevia365.BLL.Managers
             if (cached != null && _cache.Get("sliding_" + key) != null)
                 return (T)cached;
             T value = func();
+            if (value == null)
+                return value;
             AddOrUpdate(key, value, absoluteExpiration);
             _cache.Set("sliding_" + key, key, new CacheItemPolicy { SlidingExpiration = slidingExpiration });
             return value;

@@ -21,6 +21,9 @@ namespace Microsoft365
         private readonly List<JObject> _groups = new List<JObject>();
         private readonly Dictionary<string, List<JToken>> _links = new Dictionary<string, List<JToken>>();
 
+        // Graph answers owners and members in pages of 100, each but the last with @odata.nextLink
+        public int PageSize { get; set; } = 100;
+
         public static void Main(string[] args)
         {
             string baseUrl = $"http://127.0.0.1:{(args.Length > 0 ? args[0] : "5800")}/";
@@ -158,7 +161,10 @@ namespace Microsoft365
                 return Found(null, path[2], out body);
             if (path.Length == 3 && method == "GET")
             {
-                body = new JObject { ["value"] = new JArray(links) };
+                int skip = int.TryParse(request.QueryString["$skiptoken"], out int skipToken) ? skipToken : 0;
+                body = new JObject { ["value"] = new JArray(links.Skip(skip).Take(PageSize)) };
+                if (links.Count > skip + PageSize)
+                    body["@odata.nextLink"] = $"{request.Url.GetLeftPart(UriPartial.Authority)}/v1.0/groups/{path[1]}/{path[2]}?$skiptoken={skip + PageSize}";
                 return 200;
             }
             if (path.Length == 4 && path[3] == "$ref" && method == "POST")

@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using Meldevia365.BLL.Managers;
 using Meldevia365.BLL.Utilities;
@@ -16,6 +17,12 @@ namespace Meldevia365.Tests
             Assert.False(HttpClientUtility.IsResponseError(400));
             Assert.False(HttpClientUtility.IsResponseError(404));
             Assert.False(HttpClientUtility.IsResponseError(200));
+        }
+
+        [Fact]
+        public void ExecuteCachedAnswersANullValueWithoutCachingIt()
+        {
+            Assert.Null(new CacheManager().ExecuteCached<string>(() => null, TimeSpan.FromHours(1), TimeSpan.FromHours(1), "nothing"));
         }
 
         [Fact]

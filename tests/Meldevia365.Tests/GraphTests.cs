@@ -120,7 +120,7 @@ namespace Meldevia365.Tests
         }
 
         [Fact]
-        public async Task ResponsesCarryGraphsErrorMessageAndTheAsyncOperationLocation()
+        public async Task ResponsesCarryTheErrorMessageOfGraphOrItsGatewayAndTheAsyncOperationLocation()
         {
             var handler = new AnsweringHandler();
             var client = new GraphHttpClient(new HttpClient(handler));
@@ -128,6 +128,12 @@ namespace Meldevia365.Tests
             var failed = await client.PostAsync(GraphVersion.Beta, "/teams", new StringContent("{}"));
             Assert.False(failed.Success);
             Assert.Equal("The team already exists.", failed.ErrorMessage);
+            handler.Response = new HttpResponseMessage(HttpStatusCode.GatewayTimeout) { Content = new StringContent("<html><body>504 Gateway Time-out</body></html>") };
+            Assert.Equal("Gateway Timeout", (await client.DeleteAsync(GraphVersion.V1_0, "/groups/1")).ErrorMessage);
+            handler.Response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("") };
+            var unavailable = await client.GetAsync<O365Group>(GraphVersion.V1_0, "/groups/1");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, unavailable.StatusCode);
+            Assert.Equal("Service Unavailable", unavailable.ErrorMessage);
             handler.Response = new HttpResponseMessage(HttpStatusCode.Accepted);
             handler.Response.Headers.Location = new Uri("/teams('1')/operations('2')", UriKind.Relative);
             var accepted = await client.PostAsync(GraphVersion.Beta, "/teams", new StringContent("{}"));

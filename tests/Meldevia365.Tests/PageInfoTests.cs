@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Runtime.Caching;
 using System.Threading.Tasks;
@@ -41,7 +42,7 @@ namespace Meldevia365.Tests
             Assert.Equal(new[] { "HR", "IT" }, pageInfo.Departments);
             Assert.Equal(new[] { "Oslo" }, pageInfo.Locations);
 
-            ((PageInfo)MemoryCache.Default["pageinfo" + PagesList + "13.0"]).Language = "from the cache";
+            ((PageInfo)MemoryCache.Default["pageinfo" + PagesList + "_1_3.0"]).Language = "from the cache";
             Assert.Equal("from the cache", (await GetPageInfo(PagesList + "/1/3.0")).Language);
         }
 
@@ -70,12 +71,13 @@ namespace Meldevia365.Tests
             Assert.Equal(new[] { "Communications" }, news.Departments);
             Assert.Equal(new[] { "Bergen", "Oslo" }, news.Locations);
 
-            var unknown = await GetPageInfo(PagesList + "/99/3.0");
-            Assert.False(unknown.ShowPageinfo);
-            Assert.Null(unknown.Language);
+            var unknown = await _client.GetAsync(PagesList + "/99/3.0?webServerRelativeUrl=%2Fsites%2Fintranet" + Site);
+            Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
+            Assert.Null(unknown.Headers.CacheControl);
+            Assert.False(MemoryCache.Default.Contains("pageinfo" + PagesList + "_99_3.0"));
 
             Assert.True((await GetPageInfo(PagesList + "/1/undefined")).ShowPageinfo);
-            Assert.False(MemoryCache.Default.Contains("pageinfo" + PagesList + "1undefined"));
+            Assert.False(MemoryCache.Default.Contains("pageinfo" + PagesList + "_1_undefined"));
         }
 
         [Fact]

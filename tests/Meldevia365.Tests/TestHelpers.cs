@@ -25,12 +25,12 @@ namespace Meldevia365.Tests
         }
     }
 
-    // The test's App.config and the Microsoft 365 stand-in, with settings and connection strings ("ConnectionString:NAME") that a test sets or removes (null)
+    // The test's App.config and the Microsoft 365 stand-in (a page a user, so that every list of two is paged), with settings and connection strings ("ConnectionString:NAME") that a test sets or removes (null)
     public class TestSettings : IAppSettingsManager
     {
         static TestSettings()
         {
-            new Microsoft365Server("http://127.0.0.1:5871/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tenant.json"));
+            new Microsoft365Server("http://127.0.0.1:5871/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tenant.json")) { PageSize = 1 };
         }
 
         private readonly AppSettingsManager _appSettingsManager = new AppSettingsManager();
