@@ -120,7 +120,7 @@ namespace Meldevia365.Tests
         }
 
         [Fact]
-        public async Task ResponsesCarryTheErrorMessageOfGraphOrItsGatewayAndTheAsyncOperationLocation()
+        public async Task ResponsesCarryGraphsErrorMessageAndTheAsyncOperationLocation()
         {
             var handler = new AnsweringHandler();
             var client = new GraphHttpClient(new HttpClient(handler));
