@@ -277,7 +277,7 @@ namespace Analytics.BLL.TimerJobs
                     httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                     _logger.Info("Calling the microsof login api to require the token");
                     FormUrlEncodedContent formUrlEncodedContent = new FormUrlEncodedContent(list);
-                    HttpResponseMessage message = httpClient.PostAsync("token", (HttpContent)formUrlEncodedContent).Result;
+                    HttpResponseMessage message = httpClient.PostAsync("token", formUrlEncodedContent).Result;
                     dynamic results = JToken.Parse(message.Content.ReadAsStringAsync().Result);
 
                     _logger.Info("Validating api token result");

@@ -95,24 +95,24 @@ namespace Branding.BLL.Controllers
                 
                 var modifedByUserValue = (Microsoft.SharePoint.Client.FieldUserValue)item["Editor"];
 
-                pageInfo.MeldeviaUser = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(((Microsoft.SharePoint.Client.FieldLookupValue)modifedByUserValue).LookupId, clientContext, _profilePictureManager);
+                pageInfo.MeldeviaUser = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(modifedByUserValue.LookupId, clientContext, _profilePictureManager);
                 pageInfo.ModifiedDate = (DateTime)item["Modified"];
 
                 if (item.FieldValues.ContainsKey("W365_Contact") && item["W365_Contact"] != null)
                 {
                     var contactPersonValue = (Microsoft.SharePoint.Client.FieldUserValue)item["W365_Contact"];
-                    pageInfo.ContactPerson = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(((Microsoft.SharePoint.Client.FieldLookupValue)contactPersonValue).LookupId, clientContext, _profilePictureManager);
+                    pageInfo.ContactPerson = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(contactPersonValue.LookupId, clientContext, _profilePictureManager);
                 }
 
                 if (item.FieldValues.ContainsKey("W365_Author") && item["W365_Author"] != null)
                 {
                     var authorValue = (Microsoft.SharePoint.Client.FieldUserValue)item["W365_Author"];
-                    pageInfo.Author = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(((Microsoft.SharePoint.Client.FieldLookupValue)authorValue).LookupId, clientContext, _profilePictureManager);
+                    pageInfo.Author = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(authorValue.LookupId, clientContext, _profilePictureManager);
                 }
                 else if (item.FieldValues.ContainsKey("Author") && item["Author"] != null)
                 {
                     var authorValue = (Microsoft.SharePoint.Client.FieldUserValue)item["Author"];
-                    pageInfo.Author = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(((Microsoft.SharePoint.Client.FieldLookupValue)authorValue).LookupId, clientContext, _profilePictureManager);
+                    pageInfo.Author = Meldevia365.BLL.Utilities.Utilities.GetWizdomuser(authorValue.LookupId, clientContext, _profilePictureManager);
                 }
 
                 if (item.FieldValues.ContainsKey("W365_NewsDate") && item["W365_NewsDate"] != null)
