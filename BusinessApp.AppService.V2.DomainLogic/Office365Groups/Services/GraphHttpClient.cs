@@ -77,13 +77,7 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
   {
    if (!response.IsSuccessStatusCode)
    {
-    GraphEndpointError errorObject = null;
-    try
-    {
-     errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
-    }
-    catch (JsonException) { } // an empty body or one that is not Graph's JSON, such as a gateway's error page
-    return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, errorObject?.error?.message ?? response.ReasonPhrase);
+    return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, await ReadErrorMessageAsync(response));
    }
 
    if (response.Headers.Location != null)
@@ -98,17 +92,24 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
   {
    if (!response.IsSuccessStatusCode)
    {
-    GraphEndpointError errorObject = null;
-    try
-    {
-     errorObject = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
-    }
-    catch (JsonException) { } // an empty body or one that is not Graph's JSON, such as a gateway's error page
-    return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, errorObject?.error?.message ?? response.ReasonPhrase);
+    return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, await ReadErrorMessageAsync(response));
    }
 
    var content = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
    return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, content);
+  }
+
+  // Graph's error message, or the reason phrase when the body is empty or not Graph's JSON, such as a gateway's error page
+  private static async Task<string> ReadErrorMessageAsync(HttpResponseMessage response)
+  {
+   try
+   {
+    return JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync())?.error?.message ?? response.ReasonPhrase;
+   }
+   catch (JsonException)
+   {
+    return response.ReasonPhrase;
+   }
   }
 
   public void Dispose()
